@@ -2,7 +2,8 @@
 # Stand-in for the CM database server: starts a local PostgreSQL server on 127.0.0.1 and creates the
 # login, the database and the tables of cm-database.sql. Safe to run again while it is up.
 # Settings: CM_DB_PORT (5433), CM_DB_NAME (cm), CM_DB_USER (cmuser), CM_DB_PASSWORD (cmpassword),
-# CM_DB_DATA (the data folder, stubs/.pgdata).
+# CM_DB_DATA (the data folder: stubs/.pgdata, or /tmp/cm-database-PORT where the postgres user cannot
+# reach this folder).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${CM_DB_PORT:-5433}
@@ -17,6 +18,9 @@ run() {
     if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi
 }
 
+if [ -z "${CM_DB_DATA:-}" ] && [ "$(id -u)" = 0 ] && ! runuser -u postgres -- test -x "$here"; then
+    data=/tmp/cm-database-$port
+fi
 if [ ! -s "$data/PG_VERSION" ]; then
     mkdir -p "$data"
     if [ "$(id -u)" = 0 ]; then chown postgres: "$data"; fi
