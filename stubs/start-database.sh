@@ -18,7 +18,7 @@ run() {
     if [ "$(id -u)" = 0 ]; then (cd / && runuser -u postgres -- "$@"); else "$@"; fi
 }
 
-if [ -z "${CM_DB_DATA:-}" ] && [ "$(id -u)" = 0 ] && ! runuser -u postgres -- test -x "$here"; then
+if [ -z "${CM_DB_DATA:-}" ] && [ "$(id -u)" = 0 ] && ! run test -x "$here"; then
     data=/tmp/cm-database-$port
 fi
 if [ ! -s "$data/PG_VERSION" ]; then
