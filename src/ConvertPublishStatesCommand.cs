@@ -158,7 +158,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
                     // by target, and target type rows match by type.
                     if (SourceType == ItemType.PublicationTarget)
                     {
-                        repository.RemoveDublicateAkPublishStates(publishInfoWorkset.FromPublicationTarget,
+                        repository.RemoveDuplicateAkPublishStates(publishInfoWorkset.FromPublicationTarget,
                             publishInfoWorkset.ToPublicationTarget, publishInfoWorkset.ToTargetType,
                             PublicationId);
                     }

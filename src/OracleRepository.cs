@@ -72,7 +72,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// Rows count as duplicates when reference, item type, publication and template match; two
         /// NULL templates are matched explicitly because NULL = NULL is not true in SQL.
         /// </summary>
-        private readonly string _removeDublicatePublishStatesQry = @"DELETE
+        private readonly string _removeDuplicatePublishStatesQry = @"DELETE
 	                                                                    FROM [USER_SCHEMA].PUBLISH_STATES PS
                                                                     WHERE 
 	                                                                    PUBLICATION_TARGET_ID = :TO_PUBLICATION_TARGET_ID 
@@ -133,7 +133,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
             _getEmulatedPubTargetsQry = _getEmulatedPubTargetsQry.Replace(_userSchemaToken, schemaName);
             _hasUnfinishedPublishTransactionsQry = _hasUnfinishedPublishTransactionsQry.Replace(_userSchemaToken, schemaName);
             _updatePublishStatesQry = _updatePublishStatesQry.Replace(_userSchemaToken, schemaName);
-            _removeDublicatePublishStatesQry = _removeDublicatePublishStatesQry.Replace(_userSchemaToken, schemaName);
+            _removeDuplicatePublishStatesQry = _removeDuplicatePublishStatesQry.Replace(_userSchemaToken, schemaName);
             _removeDuplicateTargetTypePublishStatesQry = _removeDuplicateTargetTypePublishStatesQry.Replace(_userSchemaToken, schemaName);
         }
         #region BaseRepository implementation
@@ -182,9 +182,9 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
             get { return _updatePublishStatesQry; }
         }
 
-        protected override string RemoveDublicatePublishStatesQry
+        protected override string RemoveDuplicatePublishStatesQry
         {
-            get { return _removeDublicatePublishStatesQry; }
+            get { return _removeDuplicatePublishStatesQry; }
         }
 
         protected override string RemoveDuplicateTargetTypePublishStatesQry

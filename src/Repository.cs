@@ -79,7 +79,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// <summary>
         /// Query removing publish states of the destination publication target that duplicate those of the source publication target.
         /// </summary>
-        protected abstract string RemoveDublicatePublishStatesQry { get; }
+        protected abstract string RemoveDuplicatePublishStatesQry { get; }
 
         /// <summary>
         /// Query removing publish states of the destination target type that duplicate those of the source target type.
@@ -279,7 +279,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// <summary>
         /// Removes publish states of the destination Publication Target and Target Type that duplicate publish states of the source Publication Target.
         /// </summary>
-        internal void RemoveDublicateAkPublishStates(int fromPublicationTargetId, int toPublicationTargetId, int toTargetTypeId, int? publicationId)
+        internal void RemoveDuplicateAkPublishStates(int fromPublicationTargetId, int toPublicationTargetId, int toTargetTypeId, int? publicationId)
         {
             var parameters = new Dictionary<string, object>
             {
@@ -292,7 +292,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
             // This must run before UpdatePublishStates; otherwise moved rows would collide with
             // existing destination rows that share the same reference, item type, publication and
             // template.
-            ExecuteNonQuery(RemoveDublicatePublishStatesQry, parameters);
+            ExecuteNonQuery(RemoveDuplicatePublishStatesQry, parameters);
         }
 
         public void RemoveDuplicateTargetTypePublishStates(int fromTargetTypeId, int toTargetTypeId, int? publicationId)

@@ -116,7 +116,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// and template. The source row is kept and moved later. The template test treats two NULLs
         /// as equal, because "=" alone never matches NULL.
         /// </summary>
-        protected override string RemoveDublicatePublishStatesQry
+        protected override string RemoveDuplicatePublishStatesQry
         {
             get
             {
