@@ -12,24 +12,24 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
     /// Core implementation of the command. Encapsulates actions to search for affected Publications and then to update them.
     /// Conversion is performed in transactional manner, hence any occurred errors will result into recovery. 
     /// </summary>
-    [Cmdlet(VerbsData.Convert, "TcmPublishStates", DefaultParameterSetName = _propertySetName)]
+    [Cmdlet(VerbsData.Convert, "TcmPublishStates", DefaultParameterSetName = _parameterSetName)]
     public class ConvertPublishStatesCommand : Cmdlet, IDynamicParameters
     {
-        private const string _propertySetName = "InputParameters";
+        private const string _parameterSetName = "InputParameters";
 
         private DatabaseConnectionParameters _connectParams;
 
         /// <summary>
         /// Type of the CM database (<see cref="DatabaseType.MsSql"/> or <see cref="DatabaseType.Oracle"/>).
         /// </summary>
-        [Parameter(Mandatory = true, ParameterSetName = _propertySetName,
+        [Parameter(Mandatory = true, ParameterSetName = _parameterSetName,
             HelpMessage = "The type of CM database (MsSql or Oracle)")]
         public DatabaseType DatabaseType { get; set; }
 
         /// <summary>
         /// Identifier of the "source" item in conversation. This item should be either publication target or target type.
         /// </summary>
-        [Parameter(Mandatory = true, ParameterSetName = _propertySetName, ValueFromPipeline = false,
+        [Parameter(Mandatory = true, ParameterSetName = _parameterSetName, ValueFromPipeline = false,
             HelpMessage =
                 "Identifier of the Publication Target or Target Type to convert publish states from"),
          ValidateRange(1, int.MaxValue)]
@@ -38,14 +38,14 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// <summary>
         /// Type of an "source" item in conversion. Item type could either be <see cref="ItemType.PublicationTarget"/> or <see cref="ItemType.TargetType" />.
         /// </summary>
-        [Parameter(Mandatory = true, ParameterSetName = _propertySetName, ValueFromPipeline = false,
+        [Parameter(Mandatory = true, ParameterSetName = _parameterSetName, ValueFromPipeline = false,
             HelpMessage = "Type of the source item (either Publication Target or Target Type)")]
         public ItemType SourceType { get; set; }
 
         /// <summary>
         /// An identifier of the target type that publish states should be converted to.
         /// </summary>
-        [Parameter(Mandatory = true, ParameterSetName = _propertySetName, ValueFromPipeline = false,
+        [Parameter(Mandatory = true, ParameterSetName = _parameterSetName, ValueFromPipeline = false,
             HelpMessage = "Identifier of the Target Type to convert publish states to"),
          ValidateRange(1, int.MaxValue)]
         public int DestinationTargetTypeId { get; set; }
@@ -53,7 +53,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// <summary>
         /// Optional. A Publication identifier to limit conversion scope to a single Publication. 
         /// </summary>
-        [Parameter(Mandatory = false, ParameterSetName = _propertySetName, ValueFromPipeline = false,
+        [Parameter(Mandatory = false, ParameterSetName = _parameterSetName, ValueFromPipeline = false,
             HelpMessage =
                 "Identifier of a Publication to limit scope of the conversion to that Publication only (optional, defaults to all Publications)"
             ), ValidateRange(1, int.MaxValue)]

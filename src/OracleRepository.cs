@@ -42,7 +42,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
                                                                   PUBLICATION_TARGET_ID = :PUBLICATION_TARGET_ID
                                                                   AND PUBLICATION_ID = :PUBLICATION_ID";
 
-        private readonly string _getEmulatedPubTargetsQry = @"SELECT PTA.PUBLICATION_TARGET_ID
+        private readonly string _getEmulatedPublicationTargetIdQry = @"SELECT PTA.PUBLICATION_TARGET_ID
                                                               FROM [USER_SCHEMA].PUB_TARGET_ASSOCIATIONS PTA
                                                               INNER JOIN [USER_SCHEMA].TARGET_TYPES TT
                                                               ON TT.Id = PTA.TARGET_TYPE_ID
@@ -130,13 +130,13 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
             _getAllAffectedPublicationIdsQry = _getAllAffectedPublicationIdsQry.Replace(_userSchemaToken, schemaName);
             _getScopedAffectedPublicationIdsQry = _getScopedAffectedPublicationIdsQry.Replace(_userSchemaToken, schemaName);
             _getTargetTypesIdsQry = _getTargetTypesIdsQry.Replace(_userSchemaToken, schemaName);
-            _getEmulatedPubTargetsQry = _getEmulatedPubTargetsQry.Replace(_userSchemaToken, schemaName);
+            _getEmulatedPublicationTargetIdQry = _getEmulatedPublicationTargetIdQry.Replace(_userSchemaToken, schemaName);
             _hasUnfinishedPublishTransactionsQry = _hasUnfinishedPublishTransactionsQry.Replace(_userSchemaToken, schemaName);
             _updatePublishStatesQry = _updatePublishStatesQry.Replace(_userSchemaToken, schemaName);
             _removeDuplicatePublishStatesQry = _removeDuplicatePublishStatesQry.Replace(_userSchemaToken, schemaName);
             _removeDuplicateTargetTypePublishStatesQry = _removeDuplicateTargetTypePublishStatesQry.Replace(_userSchemaToken, schemaName);
         }
-        #region BaseRepository implementation
+        #region Repository implementation
 
         protected override string IsPublicationTargetExistQry
         {
@@ -169,7 +169,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
 
         protected override string GetEmulatedPublicationTargetIdQry
         {
-            get { return _getEmulatedPubTargetsQry; }
+            get { return _getEmulatedPublicationTargetIdQry; }
         }
 
         protected override string HasUnfinishedPublishTransactionsQry
