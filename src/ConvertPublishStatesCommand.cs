@@ -4,8 +4,6 @@ using System.Linq;
 using System.Management.Automation;
 using System.Transactions;
 
-using Tridion.ContentManager.PublishingConfigurationHelper;
-
 namespace Tridion.ContentManager.PublishingConfigurationHelper
 {
     /// <summary>
@@ -78,8 +76,6 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
             {
                 PublishTargetWorkset publishInfoWorkset = new PublishTargetWorkset();
 
-                TransactionScopeOption scopeOption = TransactionScopeOption.Required;
-
                 TransactionOptions transactionOptions = new TransactionOptions
                 {
                     IsolationLevel = IsolationLevel.ReadCommitted
@@ -87,7 +83,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
 
                 // Every early return leaves the scope without calling Complete, so any deletes
                 // already made are rolled back.
-                using (TransactionScope scope = new TransactionScope(scopeOption, transactionOptions))
+                using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, transactionOptions))
                 {
                     if (SourceType == ItemType.PublicationTarget)
                     {

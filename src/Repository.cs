@@ -128,14 +128,12 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
 
         internal bool IsPublicationExist(int publicationId)
         {
-            var queryStatement = IsPublicationExistQry;
-
             Dictionary<string, object> parameters = new Dictionary<string, object>
             {
                 { "ID",  publicationId},
             };
 
-            using (var reader = ExecuteReader(queryStatement, parameters))
+            using (var reader = ExecuteReader(IsPublicationExistQry, parameters))
             {
                 reader.Read();
                 return reader.GetInt32(0) == 1;
@@ -186,8 +184,6 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// <returns>An enumerable collection of <see name="int"/> values representing Target Type identifiers.</returns>
         internal IEnumerable<int> GetTargetTypeIds(int publicationTargetId, int? publicationId)
         {
-            var queryStatement = GetTargetTypesIdsQry;
-
             // A null publicationId is bound as DBNull, which makes the "OR :PUBLICATION_ID IS
             // NULL" clause match every publication.
             var parameters = new Dictionary<string, object>
@@ -196,7 +192,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
                 { "PUBLICATION_ID", publicationId }
             };
 
-            using (IDataReader reader = ExecuteReader(queryStatement, parameters))
+            using (IDataReader reader = ExecuteReader(GetTargetTypesIdsQry, parameters))
             {
                 var targetTypeIds = new List<int>();
                 while (reader.Read())
@@ -213,14 +209,12 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// <returns>Identifier of the emulated publication target.</returns>
         internal int GetEmulatedPublicationTargetId(int targetTypeId)
         {
-            var queryStatement = GetEmulatedPublicationTargetIdQry;
-
             var parameters = new Dictionary<string, object>
             {
                 { "TARGET_TYPE_ID", targetTypeId },
             };
 
-            using (var reader = ExecuteReader(queryStatement, parameters))
+            using (var reader = ExecuteReader(GetEmulatedPublicationTargetIdQry, parameters))
             {
                 // Read is not checked; if no association exists, GetInt32 throws rather than
                 // returning a default. With several rows, only the first row read is used.
@@ -237,15 +231,13 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         /// <returns><see langword="true"/> if there are any incomplete Publish Transactions being executed right now.</returns>
         internal bool HasUnfinishedPublishTransactions(int publicationTargetId, int? publicationId)
         {
-            var queryStatement = HasUnfinishedPublishTransactionsQry;
-
             var parameters = new Dictionary<string, object>
             {
                 { "PUBLICATION_TARGET_ID", publicationTargetId},
                 { "PUBLICATION_ID", publicationId }
             };
 
-            using (var reader = ExecuteReader(queryStatement, parameters))
+            using (var reader = ExecuteReader(HasUnfinishedPublishTransactionsQry, parameters))
             {
                 reader.Read();
                 // Any unfinished transaction, even one, makes this true.

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Data.SqlClient;
-using Tridion.ContentManager.PublishingConfigurationHelper;
 
 namespace Tridion.ContentManager.PublishingConfigurationHelper
 {
@@ -169,7 +168,7 @@ namespace Tridion.ContentManager.PublishingConfigurationHelper
         protected override IDbConnection GetConnection()
         {
             if (Connection == null)
-                Connection = new System.Data.SqlClient.SqlConnection(this.ConnectionString);
+                Connection = new SqlConnection(ConnectionString);
 
             return Connection;
         }
